@@ -74,7 +74,7 @@ public class GameTests : IDisposable
     [Fact]
     public void DownloadsPatreons()
     {
-        Start("{}", new Patreon());
+        Start("{}", new Patreon { Name = "Old" });
         Until(() => File.Exists("patreons/thumbsalice.png") && string.Concat(new Database().Patreons.FindAll().Select(patreon => patreon.Name).Order()) == "AliceBob");
     }
 
