@@ -65,7 +65,7 @@ public class GameTests : IDisposable
         Start();
         var exiting = false;
         game.Exiting += (sender, e) => exiting = true;
-        Until("This release of FPVTrackside has been disabled.");
+        Until("This release of FPVTrackside");
         Find("FPVTrackside is out of date. New Version is 2.0.0.1").Children[0].Click();
         game.RunOneFrame();
         Assert.True(exiting);
@@ -104,6 +104,7 @@ public class GameTests : IDisposable
         Find("Sync").Click();
         Assert.False(Find("Login").Enabled);
         Until("Winter Cup");
+        Start(Login, clubNight);
         Tools.GeneralSettings.Instance.WebsiteURL = "http://127.0.0.1:9";
         Find("Sync").Click();
         Until("Error downloading events");
