@@ -26,9 +26,7 @@ namespace Composition.Text
 {
     public static class BitmapFontLibrary
     {
-        public static DirectoryInfo Directory;
-
-        public static void Init(DirectoryInfo directory) => Directory = directory.CreateSubdirectory("bitmapfonts");
+        public static void Init(DirectoryInfo directory) => directory.CreateSubdirectory("bitmapfonts");
     }
 }
 

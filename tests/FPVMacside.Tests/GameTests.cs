@@ -94,6 +94,7 @@ public class GameTests : IDisposable
         var form = Find("Login to FPVTrackside");
         form.Children[0].Text = form.Children[1].Text = "x";
         form.Children[2].Click();
+        Assert.False(SpinWait.SpinUntil(() => Find(form.Text) == null, 1000));
         Until("Winter Cup");
     }
 

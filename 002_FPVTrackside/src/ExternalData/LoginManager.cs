@@ -31,11 +31,13 @@ namespace ExternalData
     public class LoginManager
     {
         public static LoginManager Instance;
+        public PlatformTools PlatformTools;
         private Dictionary<SyncWith, string> logins = [];
 
         public LoginManager(PlatformTools platformTools)
         {
             Instance = this;
+            PlatformTools = platformTools;
             if (File.Exists("logins.json"))
                 logins = JsonSerializer.Deserialize<Dictionary<SyncWith, string>>(File.ReadAllText("logins.json"));
         }

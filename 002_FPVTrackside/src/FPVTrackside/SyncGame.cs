@@ -255,7 +255,7 @@ namespace UISync
         static string GetThumbFilename(DirectoryInfo workingDir, Guid id, string thumbURL)
         {
             string filename = "";
-            if (thumbURL == null)
+            if (string.IsNullOrEmpty(thumbURL))
                 return filename;
 
             var url = new Uri(thumbURL);

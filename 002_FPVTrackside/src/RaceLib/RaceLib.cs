@@ -24,7 +24,7 @@ namespace RaceLib
         public string ThumbFilename { get; set; }
     }
 
-    public record Race(int Round, int Number, Pilot[] Pilots);
+    public record Race(Pilot[] Pilots);
 
     public class EventManager
     {

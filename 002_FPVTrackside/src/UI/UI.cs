@@ -59,7 +59,7 @@ namespace UI
         public void ShowLogin(SyncWith syncWith)
         {
             Node form = new($"Login to {syncWith}"), username = new(), password = new();
-            form.Children.AddRange([username, password, new("Login", () => workQueue.Enqueue("Login", () => Complete?.Invoke(loginManager.Login(syncWith, username.Text, password.Text) && Root.Children.Remove(form))))]);
+            form.Children.AddRange([username, password, new("Login", () => workQueue.Enqueue("Login", () => { var loggedIn = loginManager.Login(syncWith, username.Text, password.Text); loginManager.PlatformTools.Invoke(() => Complete?.Invoke(loggedIn && Root.Children.Remove(form))); }))]);
             Root.Children.Add(form);
         }
     }
