@@ -83,7 +83,8 @@ namespace UISync
 
             set.OnError += (wi, e) =>
             {
-                { this.LayerStack.GetLayer<PopupLayer>().PopupMessage("Error downloading events", ShowEventSelector); ShowEventSelector(); };
+                this.LayerStack.GetLayer<PopupLayer>().PopupMessage("Error downloading events", ShowEventSelector);
+                ShowEventSelector();
             };
 
             foreach (var syncWith in loginManager.SyncWiths)
@@ -145,7 +146,7 @@ namespace UISync
 
 
                         var set = new WorkSet();
-                        set.OnError += (WorkItem arg1, Exception arg2) => ErrorSyncingEvent(arg1, arg2);
+                        set.OnError += ErrorSyncingEvent;
                         CheckLogin(selected.SyncWith, set, loadingLayer.WorkQueue);
                       
                         loginManager.GetSync(selected.SyncWith).SyncDownRoundRaces(set, loadingLayer.WorkQueue, eventManager);
@@ -161,7 +162,7 @@ namespace UISync
             base.OnStartEvent(eventManager, selected);
         }
 
-        public void ErrorSyncingEvent(WorkItem arg1, Exception arg2)
+        public void ErrorSyncingEvent(WorkItem workItem, Exception exception)
         {
             this.LayerStack.GetLayer<PopupLayer>().PopupMessage("Error Synchronising event.");
         }
@@ -184,12 +185,12 @@ namespace UISync
             loadingLayer.WorkQueue.Enqueue("Checking for newer version", () =>
             {
                 loadingLayer.BlockOnLoading = false;
-                var num = 0;
+                var pilotCount = 0;
                 using (var db = new Database())
                 {
-                    num = db.Pilots.FindAll().Select(p => p.Name).Distinct().Count();
+                    pilotCount = db.Pilots.FindAll().Select(p => p.Name).Distinct().Count();
                 }
-                var releases = FPVWebsiteSync.GetReleases( num).ToArray();
+                var releases = FPVWebsiteSync.GetReleases(pilotCount).ToArray();
                
                 if (!releases.Any())
                     return;
@@ -210,7 +211,7 @@ namespace UISync
                                 LayerStack.GetLayer<PopupLayer>().PopupConfirmation($"FPVTrackside is out of date. New Version is {available.ToString()}. \nDownload Now?", DownloadsPage);
                                 break;
                             }
-                        };
+                        }
                     }
 
 
@@ -229,7 +230,7 @@ namespace UISync
 
             Background.Enqueue("Downloading Patreons", () =>
             {
-                var pats = FPVWebsiteSync.GetPatreons().ToArray() as PatreonWeb[];
+                var pats = FPVWebsiteSync.GetPatreons().ToArray();
                 if (pats.Any())
                 {
                     using (var db = new Database())
